@@ -145,12 +145,13 @@ namespace pixflip
 				if(index < _imageStreams.Count)
 				{
 					// Uses the prefetched image only when this read directly follows a read of the
-					// previous index.
-					if(_lastFrame >= 0 && _lastFrame == index - 1)
+					// previous index and the prefetch thread has decoded it since that read.
+					if(_lastFrame >= 0 && _lastFrame == index - 1 && _nextFrame != null)
 						frame = _nextFrame;
 					else
 						frame =  Image.FromStream(_imageStreams[index]);
 					
+					_nextFrame = null;
 					_lastFrame = index;
 				}
 				_lock.ReleaseMutex();
