@@ -65,6 +65,9 @@ namespace pixflip
 			_lastFrame = -1;
 
 			_nextImageThread = new Thread(new ThreadStart(GetNextImageThread));
+			// A background thread, so an instance that is never closed, such as one that FromFile
+			// was building when the file was refused, does not keep the process alive.
+			_nextImageThread.IsBackground = true;
 			_nextImageThread.Start();
 		}
 
