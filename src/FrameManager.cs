@@ -40,6 +40,8 @@ namespace pixflip
 				_lock.WaitOne();
 				if(_lastFrame + 1 < _imageStreams.Count)
 				{
+					if(_nextFrame != null)
+						_nextFrame.Dispose();
 					_nextFrame = Image.FromStream(_imageStreams[_lastFrame + 1]);
 				}
 				_lock.ReleaseMutex();
@@ -154,6 +156,8 @@ namespace pixflip
 					else
 						frame =  Image.FromStream(_imageStreams[index]);
 					
+					if(_nextFrame != null && _nextFrame != frame)
+						_nextFrame.Dispose();
 					_nextFrame = null;
 					_lastFrame = index;
 				}
@@ -187,9 +191,11 @@ namespace pixflip
 			graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
 			graphics.DrawImage(oldImage, new Rectangle(0, 0, _imageWidth, _imageHeight), 0, 0, oldImage.Width, oldImage.Height, GraphicsUnit.Pixel);
 			graphics.Dispose();
+			oldImage.Dispose();
 			
 			var stream = new MemoryStream();
 			newImage.Save(stream, ImageFormat.Jpeg);
+			stream.Position = 0;
 			newImage.Dispose();
 			_lock.WaitOne();
 			if(index == _imageStreams.Count)

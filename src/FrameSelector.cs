@@ -34,7 +34,8 @@ namespace pixflip
 					_frame = value;
 					this.Invalidate();
 					this.Update();
-					FrameChange(this, new EventArgs());
+					if(FrameChange != null)
+						FrameChange(this, new EventArgs());
 				}				
 			}
 		}
@@ -49,7 +50,11 @@ namespace pixflip
 					_frame = 0;
 					_frameList.Clear();
 					for(int i = 0; i < _frameManager.Count; i++)
-						_frameList.Add(GetThumbnail(_frameManager[i]));
+					{
+						var image = _frameManager[i];
+						_frameList.Add(GetThumbnail(image));
+						image.Dispose();
+					}
 					_frameManager.OnInsert += _frameManager_OnInsert;
 					_frameManager.OnRemove += _frameManager_OnRemove;
 					this.Invalidate();
@@ -58,13 +63,14 @@ namespace pixflip
 		}
 		
 		/// <summary>
-		/// Wide or square pictures fit width Height - 8, and tall ones fit height Height - 20. At
-		/// Height 125, a 640x480 picture gives 117x87 and a 480x640 picture gives 78x105.
+		/// Pictures fit width Height - 8, unless that makes them taller than Height - 20, and then
+		/// they fit height Height - 20. At Height 125, a 640x480 picture gives 117x87, a 480x640
+		/// picture gives 78x105 and a square one 105x105.
 		/// </summary>
 		Image GetThumbnail(Image image) {
 			int width = this.Height - 8;
 			int height = image.Height * width / image.Width;
-			if(image.Width < image.Height)
+			if(height > this.Height - 20)
 			{
 				height = this.Height - 20;
 				width = image.Width * height / image.Height;
@@ -79,7 +85,9 @@ namespace pixflip
 	
 		void _frameManager_OnInsert (int index)
 		{
-			var frame = GetThumbnail(_frameManager[index]);
+			var image = _frameManager[index];
+			var frame = GetThumbnail(image);
+			image.Dispose();
 			if(index < _frameList.Count)
 				_frameList.Insert(index, frame);
 			else
@@ -94,13 +102,13 @@ namespace pixflip
 		}
 		
 		/// <summary>
-		/// Returns slot boundaries. The count is rounded to an even number so the selected slot
-		/// sits in the middle. At 528x125 there are 4 boundaries (77, 202, 327, 452) around 5
-		/// slots.
+		/// Returns slot boundaries. The count is rounded to an even number, at least 2, so the
+		/// selected slot sits in the middle. At 528x125 there are 4 boundaries (77, 202, 327, 452)
+		/// around 5 slots.
 		/// </summary>
 		int[] GetFramePositions()
 		{
-			int[] positions = new int[((int)Math.Round((double)this.Width / (this.Height * 2))) * 2];
+			int[] positions = new int[Math.Max(1, (int)Math.Round((double)this.Width / (this.Height * 2))) * 2];
 			int position = this.Height - ((positions.Length + 1) * this.Height - this.Width) / 2;
 			for(int i = 0; i < positions.Length; i++)
 			{
@@ -150,6 +158,7 @@ namespace pixflip
 					var text = (i + 1).ToString();
 					x = position + (Height - (int)tempGraphics.MeasureString(text, font).Width) / 2;
 					tempGraphics.DrawString(text, font, Brushes.White, x, this.ClientRectangle.Height - 12);
+					font.Dispose();
 				}
 				else
 				{
@@ -159,6 +168,7 @@ namespace pixflip
 				}
 			}
 
+			tempGraphics.Dispose();
 			// Drawn off-screen first and copied in one step. This pairs with the empty
 			// OnPaintBackground.
 			graphics.DrawImageUnscaled(image, 0, 0);

@@ -57,6 +57,11 @@ namespace pixflip.Tests
 			Assert.Equal(0, _selector.FrameManager.Count);
 			Assert.Equal(DockStyle.Bottom, _selector.Dock);
 			Assert.Null(this.View);
+			
+			// A window narrower than the strip is tall still paints the strip.
+			_form.ClientSize = new Size(100, 300);
+			using(var bitmap = new Bitmap(_selector.Width, _selector.Height))
+				_selector.DrawToBitmap(bitmap, _selector.ClientRectangle);
 		}
 		
 		[Fact]
@@ -107,6 +112,12 @@ namespace pixflip.Tests
 			FrameManagerTests.AssertColor(Color.Blue, this.View, 320, 240);
 			_selector.Frame = 2;
 			Assert.Null(this.View);
+			
+			// A strip with no FrameChange handler selects too.
+			var selector = new FrameSelector();
+			selector.FrameManager = _selector.FrameManager;
+			selector.Frame = 1;
+			Assert.Equal(1, selector.Frame);
 		}
 		
 		[Fact]
