@@ -8,7 +8,7 @@ namespace pixflip
 	/// <summary>
 	/// Main window: the strip of frames at the bottom, and a view of the selected frame above it.
 	/// Each menu command takes its file names or size from a dialog and hands them to a public
-	/// method that does the job; errors from a job are shown in a message box.
+	/// method that carries it out; errors from a command are shown in a message box.
 	/// </summary>
 	public class MainForm : Form
 	{
@@ -18,7 +18,7 @@ namespace pixflip
 			this.NewAnimation(640, 480);
 		}
 		
-		#region Jobs
+		#region Commands
 		
 		public void NewAnimation(int width, int height)
 		{
@@ -72,11 +72,11 @@ namespace pixflip
 			_pictureBox.Image = _frameSelector.FrameManager[_frameSelector.Frame];
 		}
 		
-		bool RunJob(MethodInvoker job)
+		bool RunCommand(MethodInvoker command)
 		{
 			try
 			{
-				job();
+				command();
 				return true;
 			}
 			catch(Exception ex)
@@ -98,19 +98,19 @@ namespace pixflip
 			var height = Interaction.InputBox("Frame height:", "New", _frameSelector.FrameManager.Height.ToString());
 			if(height == "")
 				return;
-			this.RunJob(delegate { this.NewAnimation(int.Parse(width), int.Parse(height)); });
+			this.RunCommand(delegate { this.NewAnimation(int.Parse(width), int.Parse(height)); });
 		}
 		
 		void _openMenuItem_Click(object sender, EventArgs e)
 		{
 			if(_openProjectDialog.ShowDialog(this) == DialogResult.OK)
-				this.RunJob(delegate { this.OpenAnimation(_openProjectDialog.FileName); });
+				this.RunCommand(delegate { this.OpenAnimation(_openProjectDialog.FileName); });
 		}
 		
 		void _saveMenuItem_Click(object sender, EventArgs e)
 		{
 			if(_saveProjectDialog.ShowDialog(this) == DialogResult.OK)
-				this.RunJob(delegate { this.SaveAnimation(_saveProjectDialog.FileName); });
+				this.RunCommand(delegate { this.SaveAnimation(_saveProjectDialog.FileName); });
 		}
 		
 		/// <summary>
@@ -123,14 +123,14 @@ namespace pixflip
 			int index = _frameSelector.Frame;
 			foreach(var fileName in _openPictureDialog.FileNames)
 			{
-				if(this.RunJob(delegate { this.InsertPicture(index, fileName); }))
+				if(this.RunCommand(delegate { this.InsertPicture(index, fileName); }))
 					index++;
 			}
 		}
 		
 		void _removeMenuItem_Click(object sender, EventArgs e)
 		{
-			this.RunJob(this.RemoveFrame);
+			this.RunCommand(this.RemoveFrame);
 		}
 		
 		void _frameSelector_FrameChange(object sender, EventArgs e)

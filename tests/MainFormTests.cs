@@ -10,7 +10,7 @@ using Xunit;
 namespace pixflip.Tests
 {
 	/// <summary>
-	/// Runs each job of the main window through the method that its menu command calls.
+	/// Runs each command of the main window through the method that its menu item calls.
 	/// </summary>
 	public class MainFormTests : IDisposable
 	{
